@@ -20,6 +20,10 @@ namespace LibredooDesktop
         {
             string root = null;
             string screenshot = null;
+            if (Environment.GetEnvironmentVariable("LIBREDOO_SELFTEST") == "1")
+            {
+                return SelfTest.Run();
+            }
             // --selftest ends parsing at once; --root and --screenshot take the next argument, and
             // a flag given last with no value is ignored.
             for (int i = 0; i < args.Length; i++)
