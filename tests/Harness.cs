@@ -1,0 +1,235 @@
+/*
+ * Test helpers. Stack is a test's own copy of the stand-in folder stubs/stack on its own loopback
+ * ports; Exe runs the built LibredooDesktop.exe under Mono; Window runs a MainForm on a UI thread of
+ * its own and reads and clicks it through its controls. Tests run one at a time: they share the
+ * process environment, the display and the docker stand-in's engine state.
+ */
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LibredooDesktop.Tests
+{
+    public sealed class Stack : IDisposable
+    {
+        public static readonly string Stubs = FindStubs();
+        public static readonly string Built = AppDomain.CurrentDomain.BaseDirectory;
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "libredoo_test_" + Guid.NewGuid().ToString("N"));
+        public readonly int HttpPort = FreePort();
+        public readonly int WizardPort = FreePort();
+
+        public Stack()
+        {
+            Directory.CreateDirectory(Root);
+            foreach (string name in new[] { "docker-compose.yml", "install.ps1", "backup.ps1", "services.py" })
+            {
+                File.Copy(Path.Combine(Stubs, "stack", name), Path.Combine(Root, name));
+            }
+            // Read by the launcher and the stand-in services alike.
+            Environment.SetEnvironmentVariable("HTTP_PORT", HttpPort.ToString());
+            Environment.SetEnvironmentVariable("WIZARD_HOST_PORT", WizardPort.ToString());
+        }
+
+        public string WizardUrl => "http://localhost:" + WizardPort + "/";
+
+        public string OdooWeb => "http://localhost:" + HttpPort + "/web";
+
+        /// <summary>A later launch's folder: installed, services running, database made through the wizard's form.</summary>
+        public void SetUp()
+        {
+            File.WriteAllText(Path.Combine(Root, ".env"), "POSTGRES_PASSWORD=test\n");
+            Directory.CreateDirectory(Path.Combine(Root, "config"));
+            File.WriteAllText(Path.Combine(Root, "config", "odoo.conf"), "[options]\n");
+            Assert.Equal(0, Launcher.Docker("compose up -d", Root, null));
+            Until(() => Get(WizardUrl) != null, 30, "the wizard answers");
+            PostDatabase();
+        }
+
+        public void PostDatabase()
+        {
+            using (var http = new HttpClient())
+            {
+                var form = new FormUrlEncodedContent(new[] { new System.Collections.Generic.KeyValuePair<string, string>("db", "acme") });
+                Assert.True(http.PostAsync(WizardUrl, form).Result.IsSuccessStatusCode);
+            }
+            Assert.Contains("Libredoo is already set up", Get(WizardUrl));
+        }
+
+        /// <summary>The page's text, or null when nothing answers.</summary>
+        public static string Get(string url)
+        {
+            try
+            {
+                using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) })
+                {
+                    return http.GetStringAsync(url).Result;
+                }
+            }
+            catch (AggregateException)
+            {
+                return null;
+            }
+        }
+
+        public static void Until(Func<bool> done, int seconds, string what)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!done())
+            {
+                Assert.True(DateTime.UtcNow < until, "Timed out waiting until " + what);
+                Thread.Sleep(200);
+            }
+        }
+
+        /// <summary>Runs the exe under Mono with the given arguments; its exit code, or a failure after the time given.</summary>
+        public static int Exe(string exe, string args, int seconds = 120)
+        {
+            using (Process p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false }))
+            {
+                if (!p.WaitForExit(seconds * 1000))
+                {
+                    p.Kill();
+                    Assert.True(false, "LibredooDesktop.exe " + args + " did not end within " + seconds + " s");
+                }
+                return p.ExitCode;
+            }
+        }
+
+        public void Dispose()
+        {
+            Launcher.Docker("compose stop", Root, null);
+            try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static string FindStubs()
+        {
+            for (string dir = AppDomain.CurrentDomain.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
+            {
+                if (Directory.Exists(Path.Combine(dir, "stubs", "stack")))
+                {
+                    return Path.Combine(dir, "stubs");
+                }
+            }
+            throw new DirectoryNotFoundException("stubs/stack");
+        }
+    }
+
+    /// <summary>
+    /// A MainForm shown on the tests' UI thread. Mono posts every await's continuation to the first
+    /// UI thread of the process, so all windows share one that lives as long as the tests.
+    /// </summary>
+    public sealed class Window : IDisposable
+    {
+        private static readonly Control Ui = StartUi();
+
+        public Window(string root)
+        {
+            var shown = new ManualResetEventSlim();
+            Ui.Invoke((Action)(() =>
+            {
+                Form = new MainForm(root, null);
+                Form.Shown += (s, e) => shown.Set();
+                Form.Show();
+            }));
+            Assert.True(shown.Wait(30000), "the window shows");
+        }
+
+        public MainForm Form { get; private set; }
+
+        public T On<T>(Func<T> read)
+        {
+            return (T)Form.Invoke(read);
+        }
+
+        /// <summary>The status panel's heading, then its text, or "" while the page shows.</summary>
+        public string Screen => On(() => Status.Visible ? string.Join("\n", Status.Controls.OfType<Label>().Reverse().Select(l => l.Text)) : "");
+
+        public string[] Buttons => On(() => Status.Controls.OfType<FlowLayoutPanel>().Single().Controls.Cast<Control>().Select(b => b.Text).ToArray());
+
+        public string Title => On(() => Form.Text);
+
+        /// <summary>Waits for the page (status panel hidden) with the given window title.</summary>
+        public void Page(string title, int seconds = 90)
+        {
+            Stack.Until(() => Screen == "" && Title == title, seconds, "the page titled " + title + " shows; screen: " + Screen);
+        }
+
+        public void Until(string heading, int seconds = 90)
+        {
+            Stack.Until(() => Screen.StartsWith(heading), seconds, "the screen says " + heading + "; screen: " + Screen);
+        }
+
+        public void Click(string text)
+        {
+            On(() =>
+            {
+                Status.Controls.OfType<FlowLayoutPanel>().Single().Controls.Cast<Button>().Single(b => b.Text == text).PerformClick();
+                return 0;
+            });
+        }
+
+        public ToolStripItem Toolbar(string text)
+        {
+            return On(() => Form.Controls.OfType<ToolStrip>().Single().Items.Cast<ToolStripItem>().Single(i => i.Text == text));
+        }
+
+        /// <summary>The tray icon's menu item; the icon is the form's own, so it is read from its field.</summary>
+        public void Tray(string text)
+        {
+            var tray = (NotifyIcon)typeof(MainForm).GetField("tray", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Form);
+            On(() =>
+            {
+                tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == text).PerformClick();
+                return 0;
+            });
+        }
+
+        public void Dispose()
+        {
+            Ui.Invoke((Action)(() =>
+            {
+                if (!Form.IsDisposed)
+                {
+                    Form.Close();
+                }
+            }));
+        }
+
+        private static Control StartUi()
+        {
+            Control ui = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                ui = new Control();
+                ui.CreateControl();
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            return ui;
+        }
+
+        private Panel Status => Form.Controls.OfType<Panel>().Single();
+    }
+}
