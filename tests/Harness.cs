@@ -43,12 +43,18 @@ namespace LibredooDesktop.Tests
 
         public string OdooWeb => "http://localhost:" + HttpPort + "/web";
 
-        /// <summary>A later launch's folder: installed, services running, database made through the wizard's form.</summary>
-        public void SetUp()
+        /// <summary>What install.ps1 leaves behind: .env and config/odoo.conf.</summary>
+        public void Installed()
         {
             File.WriteAllText(Path.Combine(Root, ".env"), "POSTGRES_PASSWORD=test\n");
             Directory.CreateDirectory(Path.Combine(Root, "config"));
             File.WriteAllText(Path.Combine(Root, "config", "odoo.conf"), "[options]\n");
+        }
+
+        /// <summary>A later launch's folder: installed, services running, database made through the wizard's form.</summary>
+        public void SetUp()
+        {
+            Installed();
             Assert.Equal(0, Launcher.Docker("compose up -d", Root, null));
             Until(() => Get(WizardUrl) != null, 30, "the wizard answers");
             PostDatabase();
@@ -80,12 +86,13 @@ namespace LibredooDesktop.Tests
             }
         }
 
-        public static void Until(Func<bool> done, int seconds, string what)
+        /// <summary>Polls until done; on time-out fails, saying what it waited for and, if given, what is there now.</summary>
+        public static void Until(Func<bool> done, int seconds, string what, Func<string> now = null)
         {
             var until = DateTime.UtcNow.AddSeconds(seconds);
             while (!done())
             {
-                Assert.True(DateTime.UtcNow < until, "Timed out waiting until " + what);
+                Assert.True(DateTime.UtcNow < until, "Timed out waiting until " + what + (now == null ? "" : "; now: " + now()));
                 Thread.Sleep(200);
             }
         }
@@ -98,7 +105,7 @@ namespace LibredooDesktop.Tests
                 if (!p.WaitForExit(seconds * 1000))
                 {
                     p.Kill();
-                    Assert.True(false, "LibredooDesktop.exe " + args + " did not end within " + seconds + " s");
+                    Assert.Fail("LibredooDesktop.exe " + args + " did not end within " + seconds + " s");
                 }
                 return p.ExitCode;
             }
@@ -166,15 +173,18 @@ namespace LibredooDesktop.Tests
 
         public string Title => On(() => Form.Text);
 
+        /// <summary>The status panel: heading, text, bar, buttons and log. Read it through On.</summary>
+        public Panel Status => Form.Controls.OfType<Panel>().Single();
+
         /// <summary>Waits for the page (status panel hidden) with the given window title.</summary>
         public void Page(string title, int seconds = 90)
         {
-            Stack.Until(() => Screen == "" && Title == title, seconds, "the page titled " + title + " shows; screen: " + Screen);
+            Stack.Until(() => Screen == "" && Title == title, seconds, "the page titled " + title + " shows", () => Title + "\n" + Screen);
         }
 
         public void Until(string heading, int seconds = 90)
         {
-            Stack.Until(() => Screen.StartsWith(heading), seconds, "the screen says " + heading + "; screen: " + Screen);
+            Stack.Until(() => Screen.StartsWith(heading), seconds, "the screen says " + heading, () => Screen);
         }
 
         public void Click(string text)
@@ -182,6 +192,15 @@ namespace LibredooDesktop.Tests
             On(() =>
             {
                 Status.Controls.OfType<FlowLayoutPanel>().Single().Controls.Cast<Button>().Single(b => b.Text == text).PerformClick();
+                return 0;
+            });
+        }
+
+        public void Press(string text)
+        {
+            On(() =>
+            {
+                Toolbar(text).PerformClick();
                 return 0;
             });
         }
@@ -230,6 +249,5 @@ namespace LibredooDesktop.Tests
             return ui;
         }
 
-        private Panel Status => Form.Controls.OfType<Panel>().Single();
     }
 }

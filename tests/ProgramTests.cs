@@ -23,10 +23,15 @@ namespace LibredooDesktop.Tests
                 info.EnvironmentVariables["LIBREDOO_SELFTEST"] = byEnvironment ? "1" : "";
                 using (Process p = Process.Start(info))
                 {
-                    string output = p.StandardOutput.ReadToEnd();
-                    Assert.True(p.WaitForExit(60000));
+                    var output = p.StandardOutput.ReadToEndAsync();
+                    bool ended = p.WaitForExit(60000);
+                    if (!ended)
+                    {
+                        p.Kill();
+                    }
+                    Assert.True(ended, "the self-test ends");
                     Assert.Equal(0, p.ExitCode);
-                    Assert.Contains("SELFTEST PASS", output);
+                    Assert.Contains("SELFTEST PASS", output.Result);
                 }
             }
         }

@@ -1,6 +1,6 @@
 /*
- * A MainForm as Program.Main makes it, on its own UI thread under Xvfb, driven through its toolbar,
- * its status screen's buttons and its tray menu, on a test's own copy of the stand-in folder.
+ * A MainForm as Program.Main makes it, under Xvfb, driven through its toolbar, its status screen's
+ * buttons and its tray menu, on a test's own copy of the stand-in folder.
  */
 using System;
 using System.IO;
@@ -13,43 +13,75 @@ namespace LibredooDesktop.Tests
 {
     public class WindowTests
     {
+        private static readonly string Stopped = Path.Combine(Stack.Stubs, "engine-stopped");
+
         [Fact]
-        public void StoppedEngineOffersDockerDesktopThenGoesOn()
+        public void DockerMissingThenStoppedKeepsActionsOffUntilItRuns()
         {
-            string stopped = Path.Combine(Stack.Stubs, "engine-stopped");
-            File.WriteAllText(stopped, "");
+            string path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("ProgramFiles", Path.Combine(Stack.Stubs, "programfiles"));
             try
             {
                 using (var stack = new Stack())
-                using (var window = new Window(stack.Root))
                 {
-                    window.Until("Docker is not running");
-                    Stack.Until(() => window.Buttons.SequenceEqual(new[] { "Start Docker Desktop", "Try again" }), 10, "both buttons show");
-                    Stack.Until(() => !window.On(() => window.Toolbar("Start").Enabled || window.Toolbar("Back up now").Enabled || window.Toolbar("Stop Libredoo").Enabled), 10, "the actions are off");
-                    window.Click("Start Docker Desktop");
-                    Stack.Until(() => !File.Exists(stopped), 10, "Docker Desktop starts the engine");
-                    window.Click("Try again");
-                    window.Page("Libredoo - Setup");
-                    Assert.True(window.On(() => window.Toolbar("Start").Enabled));
+                    // Only cmd.exe is found: docker is not installed.
+                    string cmdOnly = Path.Combine(stack.Root, "cmd-only");
+                    Directory.CreateDirectory(cmdOnly);
+                    File.Copy(Path.Combine(Stack.Stubs, "bin", "cmd.exe"), Path.Combine(cmdOnly, "cmd.exe"));
+                    Environment.SetEnvironmentVariable("PATH", cmdOnly + ":/usr/bin:/bin");
+                    using (var window = new Window(stack.Root))
+                    {
+                        window.Until("Libredoo needs Docker Desktop");
+                        Stack.Until(() => window.Buttons.SequenceEqual(new[] { "Download Docker Desktop", "Try again" }), 10, "both buttons show");
+                        Environment.SetEnvironmentVariable("PATH", path);
+                        File.WriteAllText(Stopped, "");
+                        window.Click("Try again");
+                        window.Until("Docker is not running");
+                        Stack.Until(() => window.Buttons.SequenceEqual(new[] { "Start Docker Desktop", "Try again" }), 10, "both buttons show");
+                        Assert.False(window.On(() => window.Toolbar("Start").Enabled || window.Toolbar("Back up now").Enabled || window.Toolbar("Stop Libredoo").Enabled));
+                        window.Click("Start Docker Desktop");
+                        Stack.Until(() => !File.Exists(Stopped), 10, "Docker Desktop starts the engine");
+                        window.Click("Try again");
+                        window.Page("Libredoo - Setup");
+                        Assert.True(window.On(() => window.Toolbar("Start").Enabled && window.Toolbar("Back up now").Enabled && window.Toolbar("Stop Libredoo").Enabled));
+                    }
                 }
             }
             finally
             {
-                File.Delete(stopped);
+                Environment.SetEnvironmentVariable("PATH", path);
+                File.Delete(Stopped);
             }
         }
 
         [Fact]
-        public void FailLineFromInstallerStopsSetup()
+        public void InstallerFailLineOrExitCodeStopsSetup()
         {
             using (var stack = new Stack())
             {
-                File.WriteAllText(Path.Combine(stack.Root, "install.ps1"), "'[OK] Docker is running.'\n'[FAIL] Could not write .env.'\n");
+                string install = Path.Combine(stack.Root, "install.ps1");
+                File.WriteAllText(install, "'[OK] Docker is running.'\n'[FAIL] Could not write .env.'\n");
                 using (var window = new Window(stack.Root))
                 {
                     window.Until("Setup did not finish");
                     Assert.Equal(new[] { "Try again" }, window.Buttons);
+                    File.WriteAllText(install, "'Interrupted.'\nexit 3\n");
+                    window.Click("Try again");
+                    window.Until("Setup did not finish\nThe installer stopped (exit 3)");
+                }
+            }
+        }
+
+        [Fact]
+        public void LaterLaunchWhoseComposeFailsCannotStart()
+        {
+            using (var stack = new Stack())
+            {
+                stack.Installed();
+                File.Delete(Path.Combine(stack.Root, "docker-compose.yml"));
+                using (var window = new Window(stack.Root))
+                {
+                    window.Until("Could not start Libredoo");
                 }
             }
         }
@@ -57,34 +89,57 @@ namespace LibredooDesktop.Tests
         [Fact]
         public void StopFromToolbarThenStartShowsTheWebApp()
         {
-            using (var stack = new Stack())
-            using (var window = new Window(stack.Root))
+            try
             {
-                window.Page("Libredoo - Setup");
-                // The installer's lines moved the bar all the way.
-                Assert.Equal(100, window.On(() => window.Form.Controls.OfType<Panel>().Single().Controls.OfType<ProgressBar>().Single().Value));
-                stack.PostDatabase();
-                window.On(() => { window.Toolbar("Stop Libredoo").PerformClick(); return 0; });
-                window.Until("Libredoo is stopped", 30);
-                Assert.Null(Stack.Get(stack.WizardUrl));
-                window.On(() => { window.Toolbar("Start").PerformClick(); return 0; });
-                window.Page("Libredoo - Odoo");
-                Assert.Equal(stack.OdooWeb, window.On(() => window.Form.Controls.OfType<WebView2>().Single().CoreWebView2.Source));
+                using (var stack = new Stack())
+                using (var window = new Window(stack.Root))
+                {
+                    window.Page("Libredoo - Setup");
+                    // The installer's lines moved the bar all the way.
+                    Assert.Equal(100, window.On(() => window.Status.Controls.OfType<ProgressBar>().Single().Value));
+                    stack.PostDatabase();
+                    File.WriteAllText(Stopped, "");
+                    window.Press("Stop Libredoo");
+                    window.Until("Stop failed", 30);
+                    File.Delete(Stopped);
+                    window.Press("Stop Libredoo");
+                    window.Until("Libredoo is stopped", 30);
+                    Assert.Null(Stack.Get(stack.WizardUrl));
+                    window.Press("Start");
+                    window.Page("Libredoo - Odoo");
+                    Assert.Equal(stack.OdooWeb, window.On(() => window.Form.Controls.OfType<WebView2>().Single().CoreWebView2.Source));
+                }
+            }
+            finally
+            {
+                File.Delete(Stopped);
             }
         }
 
         [Fact]
         public void BackupFromTrayWritesAnArchiveAndComesBack()
         {
-            using (var stack = new Stack())
-            using (var window = new Window(stack.Root))
+            try
             {
-                window.Page("Libredoo - Setup");
-                window.Tray("Back up now");
-                window.Until("Backup finished", 60);
-                Assert.Contains("Open backups folder", window.Buttons);
-                Assert.Single(Directory.GetFiles(Path.Combine(stack.Root, "backups")));
-                window.Page("Libredoo - Setup");
+                using (var stack = new Stack())
+                using (var window = new Window(stack.Root))
+                {
+                    window.Page("Libredoo - Setup");
+                    File.WriteAllText(Stopped, "");
+                    window.Tray("Back up now");
+                    window.Until("Backup failed", 60);
+                    Assert.Contains("[FAIL]", window.On(() => window.Status.Controls.OfType<TextBox>().Single().Text));
+                    File.Delete(Stopped);
+                    window.Tray("Back up now");
+                    window.Until("Backup finished", 60);
+                    Assert.Contains("Open backups folder", window.Buttons);
+                    Assert.Single(Directory.GetFiles(Path.Combine(stack.Root, "backups")));
+                    window.Page("Libredoo - Setup");
+                }
+            }
+            finally
+            {
+                File.Delete(Stopped);
             }
         }
 
