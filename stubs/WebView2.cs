@@ -21,7 +21,6 @@ namespace Microsoft.Web.WebView2.Core
     public enum CoreWebView2CapturePreviewImageFormat
     {
         Png = 0,
-        Jpeg = 1,
     }
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
@@ -126,7 +125,7 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     g.CopyFromScreen(view.PointToScreen(Point.Empty), Point.Empty, view.ClientSize);
                 }
-                image.Save(imageStream, imageFormat == CoreWebView2CapturePreviewImageFormat.Png ? ImageFormat.Png : ImageFormat.Jpeg);
+                image.Save(imageStream, ImageFormat.Png);
             }
             return Task.FromResult(0);
         }

@@ -1,7 +1,7 @@
 /*
  * Test helpers. Stack is a test's own copy of the stand-in folder stubs/stack on its own loopback
- * ports; Exe runs the built LibredooDesktop.exe under Mono; Window runs a MainForm on a UI thread of
- * its own and reads and clicks it through its controls. Tests run one at a time: they share the
+ * ports, and runs the built LibredooDesktop.exe under Mono; Window shows a MainForm on the tests' UI
+ * thread and reads and clicks it through its controls. Tests run one at a time: they share the
  * process environment, the display and the docker stand-in's engine state.
  */
 using System;
