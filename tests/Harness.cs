@@ -11,7 +11,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -97,16 +99,22 @@ namespace LibredooDesktop.Tests
             }
         }
 
-        /// <summary>Runs the exe under Mono with the given arguments; its exit code, or a failure after the time given.</summary>
-        public static int Exe(string exe, string args, int seconds = 120)
+        /// <summary>
+        /// Runs the exe under Mono with the given arguments; its exit code, or a failure after the time
+        /// given. With output, its standard output is kept there.
+        /// </summary>
+        public static int Exe(string exe, string args, int seconds = 120, StringBuilder output = null)
         {
-            using (Process p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false }))
+            var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = output != null };
+            using (Process p = Process.Start(info))
             {
+                Task<string> text = output == null ? null : p.StandardOutput.ReadToEndAsync();
                 if (!p.WaitForExit(seconds * 1000))
                 {
                     p.Kill();
                     Assert.Fail("LibredooDesktop.exe " + args + " did not end within " + seconds + " s");
                 }
+                output?.Append(text.Result);
                 return p.ExitCode;
             }
         }

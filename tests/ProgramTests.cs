@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using Xunit;
 
 namespace LibredooDesktop.Tests
@@ -17,22 +18,19 @@ namespace LibredooDesktop.Tests
         [Fact]
         public void SelfTestPassesByFlagAndByEnvironment()
         {
-            foreach (bool byEnvironment in new[] { false, true })
+            try
             {
-                var info = new ProcessStartInfo("mono", "\"" + Exe + "\"" + (byEnvironment ? "" : " --selftest")) { UseShellExecute = false, RedirectStandardOutput = true };
-                info.EnvironmentVariables["LIBREDOO_SELFTEST"] = byEnvironment ? "1" : "";
-                using (Process p = Process.Start(info))
+                foreach (bool byEnvironment in new[] { false, true })
                 {
-                    var output = p.StandardOutput.ReadToEndAsync();
-                    bool ended = p.WaitForExit(60000);
-                    if (!ended)
-                    {
-                        p.Kill();
-                    }
-                    Assert.True(ended, "the self-test ends");
-                    Assert.Equal(0, p.ExitCode);
-                    Assert.Contains("SELFTEST PASS", output.Result);
+                    Environment.SetEnvironmentVariable("LIBREDOO_SELFTEST", byEnvironment ? "1" : null);
+                    var output = new StringBuilder();
+                    Assert.Equal(0, Stack.Exe(Exe, byEnvironment ? "" : "--selftest", 60, output));
+                    Assert.Contains("SELFTEST PASS", output.ToString());
                 }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("LIBREDOO_SELFTEST", null);
             }
         }
 
