@@ -327,18 +327,21 @@ namespace LibredooDesktop
         {
             if (busy) return;
             Busy(true);
-            await Task.Run(delegate
+            try
             {
-                UI(delegate { log.Clear(); });
-                // Stop only: the containers are kept, and so is the data.
-                Screen("Stopping Libredoo...", "Your data is kept. Press Start to run it again.");
-                int code = Launcher.Docker("compose stop", root, Say);
-                Screen(code == 0 ? "Libredoo is stopped" : "Stop failed",
-                    code == 0 ? "Your data is safe. Press Start (top left) to run it again." : "docker compose stop returned " + code + ".",
-                    0);
-                UI(delegate { bar.Visible = false; });
-            });
-            Busy(false);
+                await Task.Run(delegate
+                {
+                    UI(delegate { log.Clear(); });
+                    // Stop only: the containers are kept, and so is the data.
+                    Screen("Stopping Libredoo...", "Your data is kept. Press Start to run it again.");
+                    int code = Launcher.Docker("compose stop", root, Say);
+                    Screen(code == 0 ? "Libredoo is stopped" : "Stop failed",
+                        code == 0 ? "Your data is safe. Press Start (top left) to run it again." : "docker compose stop returned " + code + ".",
+                        0);
+                    UI(delegate { bar.Visible = false; });
+                });
+            }
+            finally { Busy(false); }
         }
 
         private async Task Backup()
@@ -346,22 +349,25 @@ namespace LibredooDesktop
             if (busy) return;
             Busy(true);
             bool ok = false;
-            await Task.Run(delegate
+            try
             {
-                UI(delegate { log.Clear(); });
-                Screen("Backing up", "Libredoo pauses for a moment so the backup is consistent, then comes back by itself.");
-                int code = Launcher.PowerShell(Path.Combine(root, "backup.ps1"), root, Say);
-                ok = code == 0;
-                Screen(ok ? "Backup finished" : "Backup failed",
-                    ok ? "Saved in the backups folder next to Libredoo. Reopening Libredoo..." : "backup.ps1 returned " + code + ". See the log below.",
-                    ok ? 100 : 0);
-                if (!ok) { UI(delegate { bar.Visible = false; }); return; }
-                Button("Open backups folder", delegate
+                await Task.Run(delegate
                 {
-                    Process.Start(Path.Combine(root, "backups"));
+                    UI(delegate { log.Clear(); });
+                    Screen("Backing up", "Libredoo pauses for a moment so the backup is consistent, then comes back by itself.");
+                    int code = Launcher.PowerShell(Path.Combine(root, "backup.ps1"), root, Say);
+                    ok = code == 0;
+                    Screen(ok ? "Backup finished" : "Backup failed",
+                        ok ? "Saved in the backups folder next to Libredoo. Reopening Libredoo..." : "backup.ps1 returned " + code + ". See the log below.",
+                        ok ? 100 : 0);
+                    if (!ok) { UI(delegate { bar.Visible = false; }); return; }
+                    Button("Open backups folder", delegate
+                    {
+                        Process.Start(Path.Combine(root, "backups"));
+                    });
                 });
-            });
-            Busy(false);
+            }
+            finally { Busy(false); }
             if (ok) { await Task.Delay(1500); await Flow(); }
         }
 

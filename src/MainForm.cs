@@ -489,15 +489,21 @@ namespace LibredooDesktop
         {
             if (busy) { return; }
             Busy(true);
-            await Task.Run(() =>
+            try
             {
-                UI(() => { log.Clear(); });
-                Screen("Stopping Libredoo...", "Your data is kept. Press Start to run it again.");
-                int code = Launcher.Docker("compose stop", root, Say);
-                Screen(code == 0 ? "Libredoo is stopped" : "Stop failed", code == 0 ? "Your data is safe. Press Start (top left) to run it again." : "docker compose stop returned " + code + ".", 0);
-                UI(() => { bar.Visible = false; });
-            });
-            Busy(false);
+                await Task.Run(() =>
+                {
+                    UI(() => { log.Clear(); });
+                    Screen("Stopping Libredoo...", "Your data is kept. Press Start to run it again.");
+                    int code = Launcher.Docker("compose stop", root, Say);
+                    Screen(code == 0 ? "Libredoo is stopped" : "Stop failed", code == 0 ? "Your data is safe. Press Start (top left) to run it again." : "docker compose stop returned " + code + ".", 0);
+                    UI(() => { bar.Visible = false; });
+                });
+            }
+            finally
+            {
+                Busy(false);
+            }
         }
 
         /// <summary>
@@ -509,22 +515,28 @@ namespace LibredooDesktop
             if (busy) { return; }
             Busy(true);
             bool ok = false;
-            await Task.Run(() =>
+            try
             {
-                UI(() => { log.Clear(); });
-                Screen("Backing up", "Libredoo pauses for a moment so the backup is consistent, then comes back by itself.");
-                int code = Launcher.PowerShell(Path.Combine(root, "backup.ps1"), root, Say);
-                // Assigned on the worker thread and read after the await.
-                ok = (code == 0);
-                Screen(ok ? "Backup finished" : "Backup failed", ok ? "Saved in the backups folder next to Libredoo. Reopening Libredoo..." : "backup.ps1 returned " + code + ". See the log below.", ok ? 100 : 0);
-                if (!ok)
+                await Task.Run(() =>
                 {
-                    UI(() => { bar.Visible = false; });
-                    return;
-                }
-                Button("Open backups folder", () => System.Diagnostics.Process.Start(Path.Combine(root, "backups")));
-            });
-            Busy(false);
+                    UI(() => { log.Clear(); });
+                    Screen("Backing up", "Libredoo pauses for a moment so the backup is consistent, then comes back by itself.");
+                    int code = Launcher.PowerShell(Path.Combine(root, "backup.ps1"), root, Say);
+                    // Assigned on the worker thread and read after the await.
+                    ok = (code == 0);
+                    Screen(ok ? "Backup finished" : "Backup failed", ok ? "Saved in the backups folder next to Libredoo. Reopening Libredoo..." : "backup.ps1 returned " + code + ". See the log below.", ok ? 100 : 0);
+                    if (!ok)
+                    {
+                        UI(() => { bar.Visible = false; });
+                        return;
+                    }
+                    Button("Open backups folder", () => System.Diagnostics.Process.Start(Path.Combine(root, "backups")));
+                });
+            }
+            finally
+            {
+                Busy(false);
+            }
             if (ok)
             {
                 await Task.Delay(1500);

@@ -218,6 +218,25 @@ namespace LibredooDesktop.Tests
             return On(() => Form.Controls.OfType<ToolStrip>().Single().Items.Cast<ToolStripItem>().Single(i => i.Text == text));
         }
 
+        /// <summary>
+        /// Does the action with neither cmd.exe nor powershell.exe on PATH, so the command it runs
+        /// cannot be started, then waits until the actions are on again.
+        /// </summary>
+        public void CannotStart(Action action)
+        {
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", "/usr/bin:/bin");
+            try
+            {
+                action();
+                Stack.Until(() => On(() => Toolbar("Start").Enabled), 10, "the actions are on again");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+
         /// <summary>The tray icon's menu item; the icon is the form's own, so it is read from its field.</summary>
         public void Tray(string text)
         {

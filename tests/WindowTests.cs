@@ -98,6 +98,7 @@ namespace LibredooDesktop.Tests
                     // The installer's lines moved the bar all the way.
                     Assert.Equal(100, window.On(() => window.Status.Controls.OfType<ProgressBar>().Single().Value));
                     stack.PostDatabase();
+                    window.CannotStart(() => window.Press("Stop Libredoo"));
                     File.WriteAllText(Stopped, "");
                     window.Press("Stop Libredoo");
                     window.Until("Stop failed", 30);
@@ -125,6 +126,7 @@ namespace LibredooDesktop.Tests
                 using (var window = new Window(stack.Root))
                 {
                     window.Page("Libredoo - Setup");
+                    window.CannotStart(() => window.Tray("Back up now"));
                     File.WriteAllText(Stopped, "");
                     window.Tray("Back up now");
                     window.Until("Backup failed", 60);
