@@ -194,7 +194,12 @@ namespace LibredooDesktop
         {
             if (busy) return;
             Busy(true);
-            try { await Task.Run(delegate { FlowCore(); }); }
+            try
+            {
+                // FlowCore ends by navigating the web view: one that could not start is started first.
+                if (web.CoreWebView2 == null) await InitWeb();
+                await Task.Run(delegate { FlowCore(); });
+            }
             catch (Exception ex) { Fail("Something went wrong", ex.Message); }
             finally { Busy(false); }
         }

@@ -277,6 +277,12 @@ namespace LibredooDesktop
             Busy(true);
             try
             {
+                // FlowCore ends by navigating the web view, so one that could not start is started
+                // first; Try again after that failure comes here.
+                if (web.CoreWebView2 == null)
+                {
+                    await InitWeb();
+                }
                 // FlowCore blocks on child processes and HTTP polling, so it runs on the thread
                 // pool to keep the window responsive.
                 await Task.Run(() => FlowCore());

@@ -87,6 +87,34 @@ namespace LibredooDesktop.Tests
         }
 
         [Fact]
+        public void WebViewThatCouldNotStartStartsOnTryAgain()
+        {
+            string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            try
+            {
+                using (var stack = new Stack())
+                {
+                    // Mono's local application data follows XDG_DATA_HOME: under a file, the web
+                    // view's data folder cannot be made.
+                    string file = Path.Combine(stack.Root, "file");
+                    File.WriteAllText(file, "");
+                    Environment.SetEnvironmentVariable("XDG_DATA_HOME", file);
+                    using (var window = new Window(stack.Root))
+                    {
+                        window.Until("Web view could not start");
+                        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+                        window.Click("Try again");
+                        window.Page("Libredoo - Setup");
+                    }
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            }
+        }
+
+        [Fact]
         public void StopFromToolbarThenStartShowsTheWebApp()
         {
             try
