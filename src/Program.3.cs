@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -40,7 +42,7 @@ namespace LibredooDesktop
 
             // Only one window may drive the stack at a time.
             bool first;
-            using (var once = new Mutex(true, @"LibredooDesktop_" + root.GetHashCode(), out first))
+            using (var once = new Mutex(true, @"LibredooDesktop_" + BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(root))).Replace("-", ""), out first))
             {
                 if (!first) return 0;
                 Application.Run(new MainForm(root, shot));

@@ -5,6 +5,8 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -51,9 +53,9 @@ namespace LibredooDesktop
                 return 2;
             }
             bool created;
-            // The name includes the root's hash, so a second launch for the same folder exits with
-            // 0 while another folder can have its own window.
-            using (new Mutex(true, @"LibredooDesktop_" + root.GetHashCode(), out created))
+            // The name includes the root's SHA-256, which every process computes alike, so a second
+            // launch for the same folder exits with 0 while another folder can have its own window.
+            using (new Mutex(true, @"LibredooDesktop_" + BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(root))).Replace("-", ""), out created))
             {
                 if (!created)
                 {
