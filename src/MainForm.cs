@@ -243,11 +243,11 @@ namespace LibredooDesktop
             UI(() =>
             {
                 busy = on;
-                bool end = Launcher.ActionsEnabled(docker, on);
+                bool allowed = Launcher.ActionsEnabled(docker, on);
                 // When the runtime is not ready Start is disabled too; the status screen's Try
                 // again button is then the way to rerun the check.
-                btnStart.Enabled = btnBackup.Enabled = btnStop.Enabled = end;
-                trayBackup.Enabled = trayStop.Enabled = end;
+                btnStart.Enabled = btnBackup.Enabled = btnStop.Enabled = allowed;
+                trayBackup.Enabled = trayStop.Enabled = allowed;
             });
         }
 
