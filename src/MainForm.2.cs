@@ -127,7 +127,7 @@ namespace LibredooDesktop
 
         private void UI(Action a)
         {
-            if (InvokeRequired) BeginInvoke((Delegate)a);
+            if (InvokeRequired) BeginInvoke(a);
             else a();
         }
 

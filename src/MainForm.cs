@@ -176,7 +176,7 @@ namespace LibredooDesktop
         {
             if (InvokeRequired)
             {
-                BeginInvoke((Delegate)a);
+                BeginInvoke(a);
             }
             else
             {
@@ -337,7 +337,7 @@ namespace LibredooDesktop
                 });
                 // A non-zero exit or any [FAIL] line counts as failure, so a script that reports a
                 // refused step but exits 0 still stops here.
-                if (code != 0 | failed)
+                if (code != 0 || failed)
                 {
                     Fail("Setup did not finish", "The installer stopped (exit " + code + "). The log below says why. Fix it, then try again.");
                     return;
@@ -366,7 +366,7 @@ namespace LibredooDesktop
             string html = WaitFor(wizard + "/", 300);
             if (html == null)
             {
-                Fail("Odoo did not come up", "Waited 5 minutes for Odoo and the setup wizard. Run \'docker compose logs\' in the Libredoo folder, or press Try again.");
+                Fail("Odoo did not come up", "Waited 5 minutes for Odoo and the setup wizard. Run 'docker compose logs' in the Libredoo folder, or press Try again.");
                 return;
             }
             Target t = Launcher.Decide(Launcher.HasDatabase(html));
@@ -410,7 +410,11 @@ namespace LibredooDesktop
                 // The script hides typed text in inputs and the #creds element, then reports
                 // whether the document finished loading; ExecuteScriptAsync returns the result as
                 // JSON, so a ready page yields the string "true".
-                var ready = await web.CoreWebView2.ExecuteScriptAsync("(() => {\n                    const style = document.createElement('style');\n                    style.textContent = 'input,textarea{color:transparent!important;text-shadow:none!important}#creds{visibility:hidden!important}';\n                    document.head.appendChild(style); return document.readyState === 'complete';\n                })()");
+                var ready = await web.CoreWebView2.ExecuteScriptAsync(@"(() => {
+                    const style = document.createElement('style');
+                    style.textContent = 'input,textarea{color:transparent!important;text-shadow:none!important}#creds{visibility:hidden!important}';
+                    document.head.appendChild(style); return document.readyState === 'complete';
+                })()");
                 if (ready != "true") { throw new InvalidOperationException("Document not ready"); }
                 await Task.Delay(100);
                 using (var image = new MemoryStream())

@@ -128,7 +128,7 @@ namespace LibredooDesktop
             Eq<string>(null, Launcher.FindRoot(Path.Combine(tmp, "a", "b")), "no root");
             File.WriteAllText(Path.Combine(tmp, "docker-compose.yml"), "x");
             File.WriteAllText(Path.Combine(tmp, "install.ps1"), "x");
-            Eq<string>(tmp, Launcher.FindRoot(Path.Combine(tmp, "a", "b")), "root found upward");
+            Eq(tmp, Launcher.FindRoot(Path.Combine(tmp, "a", "b")), "root found upward");
             Eq(true, Launcher.NeedsInstall(tmp), "needs install without settings file");
             // A .env file alone is not enough; its comment and junk lines are also reused below to
             // show that ReadEnv keeps only the one KEY=value pair.
